@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+
+namespace cRPGLauncher {
+	/// <summary>
+	/// Wraps a GZipStream and frames values; each int is 4 bytes in machine byte order
+	/// (BitConverter), so every read must mirror the writes in the same order.
+	/// </summary>
+	internal class MyGzipStream {
+		private GZipStream _baseStream;
+		public MyGzipStream(Stream stream, CompressionMode mode) {
+			_baseStream = new GZipStream(stream, mode);
+		}
+
+		public void Close() {
+			_baseStream.Close();
+		}
+
+		public void WriteInt(int value) {
+			_baseStream.Write(BitConverter.GetBytes(value), 0, 4);
+		}
+
+		public void WriteUInt(uint value) {
+			_baseStream.Write(BitConverter.GetBytes(value), 0, 4);
+		}
+
+		/// <summary>
+		/// A string is a 4-byte byte count followed by UTF-8 bytes; "héllo" is stored as count 6,
+		/// then 6 bytes.
+		/// </summary>
+		public void WriteString(string value) {
+			byte[] valueBytes = Encoding.UTF8.GetBytes(value);
+			WriteInt(valueBytes.Length);
+			_baseStream.Write(valueBytes, 0, valueBytes.Length);
+		}
+
+		public void WriteBytes(byte[] value) {
+			WriteInt(value.Length);
+			_baseStream.Write(value, 0, value.Length);
+		}
+
+		public int ReadInt() {
+			byte[] lengthBytes = new byte[4];
+			_baseStream.Read(lengthBytes, 0, 4);
+			return BitConverter.ToInt32(lengthBytes, 0);
+		}
+
+		public uint ReadUInt() {
+			byte[] lengthBytes = new byte[4];
+			_baseStream.Read(lengthBytes, 0, 4);
+			return BitConverter.ToUInt32(lengthBytes, 0);
+		}
+
+		public string ReadString() {
+			int length = ReadInt();
+			byte[] valueBytes = new byte[length];
+			_baseStream.Read(valueBytes, 0, valueBytes.Length);
+			return Encoding.UTF8.GetString(valueBytes);
+		}
+
+		public byte[] ReadBytes() {
+			int length = ReadInt();
+			byte[] bytes = new byte[length];
+			_baseStream.Read(bytes, 0, bytes.Length);
+			return bytes;
+		}
+	}
+}
