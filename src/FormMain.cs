@@ -8,6 +8,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Threading;
 using System.Reflection;
+using System.Runtime.InteropServices.ComTypes;
 using Microsoft.Win32;
 
 namespace cRPGLauncher
@@ -18,8 +19,10 @@ namespace cRPGLauncher
         const string PROGRAM_VERSION = "0.9.6";
 
         const string LAUNCHER_FILENAME = "launcher.txt";
-        const string MASTER_SERVER = "http://master.game.example/";
-        const string LAUNCHER_URL = "https://game.example/cRPGLauncher.exe";
+        // Server addresses come from the settings LAUNCHER_MASTER_SERVER and LAUNCHER_WEB_SERVER.
+        internal static string MASTER_SERVER { get { return Environment.GetEnvironmentVariable("LAUNCHER_MASTER_SERVER") ?? "http://master.game.example/"; } }
+        static string WEB_SERVER { get { return Environment.GetEnvironmentVariable("LAUNCHER_WEB_SERVER") ?? "https://game.example/"; } }
+        static string LAUNCHER_URL { get { return WEB_SERVER + "cRPGLauncher.exe"; } }
 
         private cRPGUpdater _updater;
         private string _warbandPath;
@@ -382,7 +385,7 @@ namespace cRPGLauncher
 
             bool startGame = false;
             _updating = false;
-            if(e.Type == CompleteType.ErrorOccurred)
+            if(e.Type == CompleteType.Error)
             {
                 checkBoxLog.Checked = true;
                 DialogResult result = MessageBox.Show(e.Text + "\n\nDo you want to try updating again?", "Error", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Error);
@@ -560,8 +563,8 @@ namespace cRPGLauncher
                     _betaVersionFilePath = Path.Combine(_warbandPath, "crpg_beta_version.txt");
                     if (File.Exists(_betaVersionFilePath))
                         _betaMyVersion = File.ReadAllText(_betaVersionFilePath).Trim();
-                    _betaNewVersion = _webClient.DownloadString("https://game.example/wse2/crpg_beta_version.txt").Trim();
-                    string changelog = _webClient.DownloadString("https://game.example/wse2/crpg_beta_changelog.txt");
+                    _betaNewVersion = _webClient.DownloadString(WEB_SERVER + "wse2/crpg_beta_version.txt").Trim();
+                    string changelog = _webClient.DownloadString(WEB_SERVER + "wse2/crpg_beta_changelog.txt");
 
                     if (_betaMyVersion == null)
                     {
@@ -604,7 +607,7 @@ namespace cRPGLauncher
                     _betaGzipFilePath = TempFileManager.GetFile();
                     _webClient.DownloadProgressChanged += webClient_DownloadProgressChanged;
                     _webClient.DownloadFileCompleted += webClient_DownloadFileCompleted;
-                    _webClient.DownloadFileAsync(new Uri(String.Format("https://game.example/wse2/{0}.zip", _betaNewVersion)), _betaGzipFilePath);
+                    _webClient.DownloadFileAsync(new Uri(String.Format("{0}wse2/{1}.zip", WEB_SERVER, _betaNewVersion)), _betaGzipFilePath);
                 }
                 else
                 {
@@ -656,7 +659,7 @@ namespace cRPGLauncher
                 LogAction("Updating resource blacklist");
                 _betaBlacklistPath = Path.Combine(_warbandPath, "crpg_beta_resource_blacklist.txt");
                 try {
-                    File.WriteAllText(_betaBlacklistPath, _webClient.DownloadString("https://game.example/crpg_beta_resource_blacklist.txt"));
+                    File.WriteAllText(_betaBlacklistPath, _webClient.DownloadString(WEB_SERVER + "crpg_beta_resource_blacklist.txt"));
                 } catch { 
                     LogAction("Failed to update resource blacklist");
                 }
