@@ -30,6 +30,7 @@ namespace cRPGLauncher
             this.pictureBoxLogo = new System.Windows.Forms.PictureBox();
             this.actionLabel = new System.Windows.Forms.Label();
             this.buttonStart = new System.Windows.Forms.Button();
+            this.buttonStartWarband = new System.Windows.Forms.Button();
             this.textBoxLog = new System.Windows.Forms.TextBox();
             this.flowLayoutPanel.SuspendLayout();
             this.panel1.SuspendLayout();
@@ -140,10 +141,11 @@ namespace cRPGLauncher
             this.panel1.Controls.Add(this.progressBar);
             this.panel1.Controls.Add(this.checkBoxLog);
             this.panel1.Controls.Add(this.buttonStart);
+            this.panel1.Controls.Add(this.buttonStartWarband);
             this.panel1.Location = new System.Drawing.Point(4, 4);
             this.panel1.Margin = new System.Windows.Forms.Padding(4, 4, 4, 4);
             this.panel1.Name = "panel1";
-            this.panel1.Size = new System.Drawing.Size(612, 158);
+            this.panel1.Size = new System.Drawing.Size(612, 194);
             this.panel1.TabIndex = 6;
             // 
             // pictureBoxLogo
@@ -177,6 +179,18 @@ namespace cRPGLauncher
             this.buttonStart.Text = "Play cRPG";
             this.buttonStart.UseVisualStyleBackColor = true;
             this.buttonStart.Click += new System.EventHandler(this.buttonStart_Click);
+            // 
+            // buttonStartWarband
+            // 
+            this.buttonStartWarband.FlatStyle = System.Windows.Forms.FlatStyle.System;
+            this.buttonStartWarband.Location = new System.Drawing.Point(496, 160);
+            this.buttonStartWarband.Margin = new System.Windows.Forms.Padding(4, 4, 4, 4);
+            this.buttonStartWarband.Name = "buttonStartWarband";
+            this.buttonStartWarband.Size = new System.Drawing.Size(112, 30);
+            this.buttonStartWarband.TabIndex = 12;
+            this.buttonStartWarband.Text = "Start Warband";
+            this.buttonStartWarband.UseVisualStyleBackColor = true;
+            this.buttonStartWarband.Click += new System.EventHandler(this.buttonStartWarband_Click);
             // 
             // textBoxLog
             // 
@@ -221,6 +235,7 @@ namespace cRPGLauncher
         private System.Windows.Forms.ProgressBar progressBar;
         private System.Windows.Forms.Label actionLabel;
         private System.Windows.Forms.Button buttonStart;
+        private System.Windows.Forms.Button buttonStartWarband;
         private System.Windows.Forms.TextBox textBoxLog;
         private System.Windows.Forms.FlowLayoutPanel flowLayoutPanel;
         private System.Windows.Forms.CheckBox checkBoxLog;
