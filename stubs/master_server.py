@@ -40,6 +40,8 @@ def content(root, name, address):
         buffer = io.BytesIO()
         with zipfile.ZipFile(buffer, "w", zipfile.ZIP_DEFLATED) as archive:
             for folder, _, files in os.walk(path[:-4]):
+                if folder != path[:-4]:
+                    archive.write(folder, os.path.relpath(folder, path[:-4]))
                 for file in files:
                     full = os.path.join(folder, file)
                     archive.write(full, os.path.relpath(full, path[:-4]))

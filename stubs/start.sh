@@ -8,7 +8,7 @@ top=$(cd "$(dirname "$0")/.." && pwd)
 run=${RUN_DIR:-$top/run}
 
 dotnet build "$top/src" -c Release -o "$run/build" >/dev/null
-rm -rf "$run/game" "$run/content" "$run/appdata"
+rm -rf "$run/game" "$run/content"
 mkdir -p "$run/game" "$run/appdata"
 cp -r "$top/stubs/content" "$run/content"
 mcs -out:"$run/game/mb_warband.exe" "$top/stubs/Game.cs" >/dev/null

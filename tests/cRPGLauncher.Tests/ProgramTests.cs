@@ -1,0 +1,89 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using cRPGLauncher;
+using Xunit;
+
+namespace cRPGLauncher.Tests
+{
+	public class ProgramTests
+	{
+		[Fact]
+		public void ExceptionToTextIndentsInnerMessagesAndNamesTheInnermostType()
+		{
+			var exception = new Exception("outer", new Exception("middle", new InvalidOperationException("inner")));
+			string text = Program.ExceptionToText(exception);
+			Assert.StartsWith("outer\n middle\n  inner\n\nSystem.InvalidOperationException\n", text);
+			Assert.Equal("Unknown Exception", Program.ExceptionToText(null));
+		}
+
+		[Fact]
+		public void SelfUpdateReplacesTheOldLauncherAndTheRestartedOneRemovesTheCopy()
+		{
+			string folder = TempFolder.Create();
+			string launcher = Path.Combine(folder, "cRPGLauncher.exe");
+			string copy = Path.Combine(folder, "download.tmp");
+			File.WriteAllText(launcher, "old launcher");
+			File.Copy(typeof(Program).Assembly.Location, copy);
+			var old = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
+
+			var update = new ProcessStartInfo("mono", String.Format("\"{0}\" --source \"{1}\" --pid {2} --action update --version 0.9.5", copy, launcher, old.Id)) { UseShellExecute = false, WorkingDirectory = folder };
+			update.EnvironmentVariables["LAUNCHER_MASTER_SERVER"] = "http://127.0.0.1:1/";
+			update.EnvironmentVariables["APPDATA"] = folder;
+			var process = Process.Start(update);
+			try
+			{
+				Assert.True(process.WaitForExit(30000));
+				Assert.True(old.HasExited);
+				Assert.Equal(File.ReadAllBytes(typeof(Program).Assembly.Location), File.ReadAllBytes(launcher));
+				// the restarted launcher (--action cleanup) deletes the downloaded copy
+				for (int i = 0; i < 100 && File.Exists(copy); ++i)
+					System.Threading.Thread.Sleep(200);
+				Assert.False(File.Exists(copy));
+			}
+			finally
+			{
+				foreach (string proc in Directory.GetDirectories("/proc").Where(p => Path.GetFileName(p).All(char.IsDigit)))
+				{
+					try
+					{
+						if (File.ReadAllText(Path.Combine(proc, "cmdline")).Contains(folder))
+							Process.GetProcessById(int.Parse(Path.GetFileName(proc))).Kill();
+					}
+					catch
+					{
+					}
+				}
+			}
+		}
+
+		[Fact]
+		public void BetaDecompressExtractsAndRefusesAnEntryOutsideTheTarget()
+		{
+			string folder = TempFolder.Create();
+			string zip = Path.Combine(folder, "beta.zip");
+			string game = Path.Combine(folder, "game");
+			Directory.CreateDirectory(game);
+			using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+			{
+				using (var writer = new StreamWriter(archive.CreateEntry("crpg_beta.exe").Open()))
+					writer.Write("beta");
+				archive.CreateEntry("Data/");
+				using (var writer = new StreamWriter(archive.CreateEntry("Data/shaders.txt").Open()))
+					writer.Write("shaders");
+			}
+			File.WriteAllText(Path.Combine(game, "crpg_beta.exe"), "old");
+			BetaUtilities.Decompress(game, zip);
+			Assert.Equal("beta", File.ReadAllText(Path.Combine(game, "crpg_beta.exe")));
+			Assert.Equal("shaders", File.ReadAllText(Path.Combine(game, "Data", "shaders.txt")));
+
+			string evil = Path.Combine(folder, "evil.zip");
+			using (var archive = ZipFile.Open(evil, ZipArchiveMode.Create))
+				archive.CreateEntry("../outside.txt");
+			Assert.Throws<IOException>(() => BetaUtilities.Decompress(game, evil));
+			Assert.False(File.Exists(Path.Combine(folder, "outside.txt")));
+		}
+	}
+}
