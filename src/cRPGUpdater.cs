@@ -268,8 +268,13 @@ namespace cRPGLauncher
 				UpdateAvailable(this, available);
 			if (available.Abort)
 				return canceled;
+			if (!available.Update && type == UpdateType.NotAvailable)
+			{
+				LogAction("cRPG v{0} is up-to-date", newVersion);
+				return CompleteType.Updated;
+			}
 			if (!available.Update)
-				return type == UpdateType.NotAvailable ? CompleteType.Updated : canceled;
+				return canceled;
 
 			LogAction("Checking files");
 			var outdated = files.FindAll(file => !file.IsUpdated(available.Repair ? null : localChecksums));
