@@ -36,15 +36,16 @@ def content(root, name, address):
     if name.endswith(".gz"):
         data = content(root, name[:-3], address)
         return None if data is None else gzip.compress(data)
-    if name.startswith("wse2/") and name.endswith(".zip") and os.path.isdir(path[:-4]):
+    source = path[:-4]
+    if name.startswith("wse2/") and name.endswith(".zip") and os.path.isdir(source):
         buffer = io.BytesIO()
         with zipfile.ZipFile(buffer, "w", zipfile.ZIP_DEFLATED) as archive:
-            for folder, _, files in os.walk(path[:-4]):
-                if folder != path[:-4]:
-                    archive.write(folder, os.path.relpath(folder, path[:-4]))
+            for folder, _, files in os.walk(source):
+                if folder != source:
+                    archive.write(folder, os.path.relpath(folder, source))
                 for file in files:
                     full = os.path.join(folder, file)
-                    archive.write(full, os.path.relpath(full, path[:-4]))
+                    archive.write(full, os.path.relpath(full, source))
         return buffer.getvalue()
     return None
 
