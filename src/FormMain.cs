@@ -605,6 +605,8 @@ namespace cRPGLauncher
                 if (updateExecutable)
                 {
                     _betaGzipFilePath = TempFileManager.GetFile();
+                    _webClient.DownloadProgressChanged -= webClient_DownloadProgressChanged;
+                    _webClient.DownloadFileCompleted -= webClient_DownloadFileCompleted;
                     _webClient.DownloadProgressChanged += webClient_DownloadProgressChanged;
                     _webClient.DownloadFileCompleted += webClient_DownloadFileCompleted;
                     _webClient.DownloadFileAsync(new Uri(String.Format("{0}wse2/{1}.zip", WEB_SERVER, _betaNewVersion)), _betaGzipFilePath);

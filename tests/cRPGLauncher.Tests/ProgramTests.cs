@@ -60,6 +60,23 @@ namespace cRPGLauncher.Tests
 		}
 
 		[Fact]
+		public void OfflineAutostartFromTheGameFolderStartsTheWse2ClientAndExits()
+		{
+			string folder = TempFolder.Create();
+			foreach (string exe in new[] { "mb_warband.exe", "crpg_beta.exe" })
+				Process.Start(new ProcessStartInfo("mcs", String.Format("-out:\"{0}\" \"{1}\"", Path.Combine(folder, exe), Path.Combine(TempFolder.RepositoryRoot, "stubs", "Game.cs"))) { UseShellExecute = false }).WaitForExit();
+
+			var start = new ProcessStartInfo("mono", String.Format("\"{0}\" -a -o", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cRPGLauncher.exe"))) { UseShellExecute = false, WorkingDirectory = folder };
+			start.EnvironmentVariables["LAUNCHER_MASTER_SERVER"] = "http://127.0.0.1:1/";
+			start.EnvironmentVariables["MONO_IOMAP"] = "all";
+			var launcher = Process.Start(start);
+			if (!launcher.WaitForExit(60000))
+				launcher.Kill();
+			Assert.True(launcher.HasExited && launcher.ExitCode == 0);
+			Assert.Equal(String.Format("crpg_beta.exe | {0} | --beta\n", folder), File.ReadAllText(Path.Combine(folder, "game.log")));
+		}
+
+		[Fact]
 		public void BetaDecompressExtractsAndRefusesAnEntryOutsideTheTarget()
 		{
 			string folder = TempFolder.Create();
