@@ -63,8 +63,8 @@ namespace cRPGLauncher.Tests
 		public void OfflineAutostartFromTheGameFolderStartsTheWse2ClientAndExits()
 		{
 			string folder = TempFolder.Create();
-			foreach (string exe in new[] { "mb_warband.exe", "crpg_beta.exe" })
-				Process.Start(new ProcessStartInfo("mcs", String.Format("-out:\"{0}\" \"{1}\"", Path.Combine(folder, exe), Path.Combine(TempFolder.RepositoryRoot, "stubs", "Game.cs"))) { UseShellExecute = false }).WaitForExit();
+			Process.Start(new ProcessStartInfo("mcs", String.Format("-out:\"{0}\" \"{1}\"", Path.Combine(folder, "mb_warband.exe"), Path.Combine(TempFolder.RepositoryRoot, "stubs", "Game.cs"))) { UseShellExecute = false }).WaitForExit();
+			File.Copy(Path.Combine(folder, "mb_warband.exe"), Path.Combine(folder, "crpg_beta.exe"));
 
 			var start = new ProcessStartInfo("mono", String.Format("\"{0}\" -a -o", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cRPGLauncher.exe"))) { UseShellExecute = false, WorkingDirectory = folder };
 			start.EnvironmentVariables["LAUNCHER_MASTER_SERVER"] = "http://127.0.0.1:1/";
