@@ -134,7 +134,8 @@ namespace cRPGLauncher {
 
 		private byte[] ReadBytes(int count) {
 			var bytes = new byte[count];
-			_stream.Read(bytes, 0, count);
+			if (_stream.Read(bytes, 0, count) != count)
+				throw new EndOfStreamException();
 			return bytes;
 		}
 
@@ -483,8 +484,12 @@ namespace cRPGLauncher {
 		/// </summary>
 		public void Load(string path) {
 			var r = new BinaryFileReader(path);
-			Read(r);
-			r.Close();
+			try {
+				Read(r);
+				r.Close();
+			} finally {
+				r.Close(false);
+			}
 		}
 
 		public void Save(string path) {

@@ -31,7 +31,8 @@ namespace cRPGLauncher
                     }
                     else
                     {
-                        // Existing files are overwritten.
+                        // Existing files are overwritten, and a parent folder with no entry of its own is created.
+                        Directory.CreateDirectory(Path.GetDirectoryName(completeFileName));
                         file.ExtractToFile(completeFileName, true);
                     }
                 }

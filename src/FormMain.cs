@@ -155,6 +155,7 @@ namespace cRPGLauncher
                     {
                         _event.Close();
                         _event = null;
+                        return;
                     }
                     if (!_warbandPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                         _warbandPath += Path.DirectorySeparatorChar;
@@ -534,7 +535,12 @@ namespace cRPGLauncher
             if (e.Cancelled)
                 return;
             if (e.Error != null)
-                throw new Exception(e.Error.Message);
+            {
+                LogAction("Failed to download WSE2 beta ({0})", e.Error.Message);
+                checkBoxLog.Checked = true;
+                RestorePlayButton();
+                return;
+            }
             
             LogAction("WSE2 beta downloaded");
             BetaUtilities.Decompress(_warbandPath, _betaGzipFilePath);
@@ -586,7 +592,7 @@ namespace cRPGLauncher
                             if (changelog.Length > 1000)
                             {
                                 int index2 = changelog.IndexOf('\n', 1000);
-                                changelog = changelog.Remove(index2);
+                                changelog = changelog.Remove(index2 < 0 ? 1000 : index2);
                                 changelog += "\n\n... (check discord/forum for full changelog)";
                             }
                             MessageBox.Show(changelog, "WSE2 Beta Changelog", MessageBoxButtons.OK, MessageBoxIcon.Information);

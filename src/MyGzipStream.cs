@@ -41,29 +41,38 @@ namespace cRPGLauncher {
 			_baseStream.Write(value, 0, value.Length);
 		}
 
+		/// <summary>
+		/// Reads until the buffer is full or the stream ends, since Read may return fewer bytes.
+		/// </summary>
+		private void ReadFully(byte[] buffer) {
+			int offset = 0, count;
+			while (offset < buffer.Length && (count = _baseStream.Read(buffer, offset, buffer.Length - offset)) > 0)
+				offset += count;
+		}
+
 		public int ReadInt() {
 			byte[] lengthBytes = new byte[4];
-			_baseStream.Read(lengthBytes, 0, 4);
+			ReadFully(lengthBytes);
 			return BitConverter.ToInt32(lengthBytes, 0);
 		}
 
 		public uint ReadUInt() {
 			byte[] lengthBytes = new byte[4];
-			_baseStream.Read(lengthBytes, 0, 4);
+			ReadFully(lengthBytes);
 			return BitConverter.ToUInt32(lengthBytes, 0);
 		}
 
 		public string ReadString() {
 			int length = ReadInt();
 			byte[] valueBytes = new byte[length];
-			_baseStream.Read(valueBytes, 0, valueBytes.Length);
+			ReadFully(valueBytes);
 			return Encoding.UTF8.GetString(valueBytes);
 		}
 
 		public byte[] ReadBytes() {
 			int length = ReadInt();
 			byte[] bytes = new byte[length];
-			_baseStream.Read(bytes, 0, bytes.Length);
+			ReadFully(bytes);
 			return bytes;
 		}
 	}

@@ -120,6 +120,7 @@ namespace cRPGLauncher
 					System.Threading.Thread.Sleep(1000);
 					p = System.Diagnostics.Process.GetProcessById(processId);
 					p.Kill();
+					p.WaitForExit();
 				}
 				catch
 				{
@@ -156,6 +157,7 @@ namespace cRPGLauncher
 					System.Threading.Thread.Sleep(1000);
 					p = System.Diagnostics.Process.GetProcessById(processId);
 					p.Kill();
+					p.WaitForExit();
 				}
 				catch
 				{

@@ -30,8 +30,8 @@ namespace cRPGLauncher
 		}
 
 		/// <summary>
-		/// Returns false only for a target outside the install folder or an empty unpacked file.
-		/// Move errors are swallowed and still return true.
+		/// Returns false for a target outside the install folder, an empty unpacked file or a
+		/// failed delete or move.
 		/// </summary>
 		public bool Commit()
 		{
@@ -69,7 +69,9 @@ namespace cRPGLauncher
 					}
 				}
 				catch
-				{ }
+				{
+					return false;
+				}
 			}
 			// else => temp file was deleted after download due to checksum error => abort
 			return true;
@@ -172,7 +174,7 @@ namespace cRPGLauncher
 				StringBuilder sb = new StringBuilder();
 
 				// Hashes the unpacked temp file after Decompress, otherwise the installed file.
-				using (var file = new FileStream(_decompressed ? TempFilePath : FilePath, FileMode.Open))
+				using (var file = new FileStream(_decompressed ? TempFilePath : FilePath, FileMode.Open, FileAccess.Read))
 				{
 					foreach (byte b in md5.ComputeHash(file))
 						sb.Append(b.ToString("x2"));

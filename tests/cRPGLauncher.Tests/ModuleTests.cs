@@ -20,7 +20,7 @@ namespace cRPGLauncher.Tests
 		}
 
 		[Fact]
-		public void CommitRefusesATargetOutsideTheModuleAndAnEmptyFile()
+		public void CommitRefusesATargetOutsideTheModuleAnEmptyFileAndATargetItCannotReplace()
 		{
 			string module = Path.Combine(TempFolder.Create(), "Modules", "cRPG") + Path.DirectorySeparatorChar;
 			Directory.CreateDirectory(module);
@@ -36,6 +36,22 @@ namespace cRPGLauncher.Tests
 			File.WriteAllText(empty.TempFilePath, "");
 			Assert.False(empty.Commit());
 			Assert.False(File.Exists(empty.FilePath));
+
+			// a folder stands where the file goes, so the move fails
+			var blocked = new cRPGFile(module, "Data", "");
+			Directory.CreateDirectory(blocked.FilePath);
+			File.WriteAllText(blocked.TempFilePath, "data");
+			Assert.False(blocked.Commit());
+		}
+
+		[Fact]
+		public void AnInstalledFileThatTheGameHoldsOpenIsStillChecked()
+		{
+			string module = TempFolder.Create() + Path.DirectorySeparatorChar;
+			var file = new cRPGFile(module, "module.ini", "8B04D5E3775D298E78455EFC5CA404D5");
+			File.WriteAllText(file.FilePath, "first");
+			using (new FileStream(file.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+				Assert.True(file.IsUpdated(null));
 		}
 	}
 }

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace cRPGLauncher.Tests
 {
+	[Collection("FormMain")]
 	public class ProfileTests
 	{
 		/// <summary>

@@ -1,13 +1,18 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using cRPGLauncher;
 using Xunit;
 
 namespace cRPGLauncher.Tests
 {
+	// the tests that build a FormMain run one at a time: Mono's Windows Forms is not started safely from two threads at once
+	[Collection("FormMain")]
 	public class ProgramTests
 	{
 		[Fact]
@@ -77,6 +82,18 @@ namespace cRPGLauncher.Tests
 		}
 
 		[Fact]
+		public void AFailedWse2DownloadIsLoggedAndPlayCanBePressedAgain()
+		{
+			using (var form = new FormMain(false, false, false, false, false, false, "0.9.6", false))
+			{
+				var completed = typeof(FormMain).GetMethod("webClient_DownloadFileCompleted", BindingFlags.NonPublic | BindingFlags.Instance);
+				completed.Invoke(form, new object[] { null, new AsyncCompletedEventArgs(new WebException("The remote server returned an error: (404) Not Found."), false, null) });
+				Assert.Contains("Failed to download WSE2 beta (The remote server returned an error: (404) Not Found.)", form.Controls.Find("textBoxLog", true)[0].Text);
+				Assert.True(form.Controls.Find("buttonStart", true)[0].Enabled);
+			}
+		}
+
+		[Fact]
 		public void BetaDecompressExtractsAndRefusesAnEntryOutsideTheTarget()
 		{
 			string folder = TempFolder.Create();
@@ -90,11 +107,15 @@ namespace cRPGLauncher.Tests
 				archive.CreateEntry("Data/");
 				using (var writer = new StreamWriter(archive.CreateEntry("Data/shaders.txt").Open()))
 					writer.Write("shaders");
+				// a file in a folder that has no entry of its own
+				using (var writer = new StreamWriter(archive.CreateEntry("Textures/sky.dds").Open()))
+					writer.Write("sky");
 			}
 			File.WriteAllText(Path.Combine(game, "crpg_beta.exe"), "old");
 			BetaUtilities.Decompress(game, zip);
 			Assert.Equal("beta", File.ReadAllText(Path.Combine(game, "crpg_beta.exe")));
 			Assert.Equal("shaders", File.ReadAllText(Path.Combine(game, "Data", "shaders.txt")));
+			Assert.Equal("sky", File.ReadAllText(Path.Combine(game, "Textures", "sky.dds")));
 
 			string evil = Path.Combine(folder, "evil.zip");
 			using (var archive = ZipFile.Open(evil, ZipArchiveMode.Create))
