@@ -51,15 +51,15 @@ namespace cRPGLauncher {
 		}
 
 		public int ReadInt() {
-			byte[] lengthBytes = new byte[4];
-			ReadFully(lengthBytes);
-			return BitConverter.ToInt32(lengthBytes, 0);
+			byte[] valueBytes = new byte[4];
+			ReadFully(valueBytes);
+			return BitConverter.ToInt32(valueBytes, 0);
 		}
 
 		public uint ReadUInt() {
-			byte[] lengthBytes = new byte[4];
-			ReadFully(lengthBytes);
-			return BitConverter.ToUInt32(lengthBytes, 0);
+			byte[] valueBytes = new byte[4];
+			ReadFully(valueBytes);
+			return BitConverter.ToUInt32(valueBytes, 0);
 		}
 
 		public string ReadString() {
