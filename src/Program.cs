@@ -143,7 +143,7 @@ namespace cRPGLauncher
 					Arguments = String.Format("--source \"{0}\" --pid {1} --action cleanup --version {2}", System.Windows.Forms.Application.ExecutablePath, System.Diagnostics.Process.GetCurrentProcess().Id, version)
 				};
 
-				var process = System.Diagnostics.Process.Start(processInfo);
+				System.Diagnostics.Process.Start(processInfo);
 				// Exits without showing a form. The restarted copy carries on.
 				return;
 			}
