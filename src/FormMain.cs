@@ -41,7 +41,7 @@ namespace cRPGLauncher
 
         private string _betaMyVersion;
         private string _betaNewVersion;
-        private string _betaGzipFilePath;
+        private string _betaZipFilePath;
         private string _betaVersionFilePath;
         private string _betaBlacklistPath;
 
@@ -235,8 +235,8 @@ namespace cRPGLauncher
                 try {
                     byte[] cpuid = CpuID.Invoke(1);
                     byte[] features = new byte[] { cpuid[12], cpuid[13], cpuid[14], cpuid[15] };
-                    int literallyTheBits = BitConverter.ToInt32(features, 0);
-                    if (((literallyTheBits >> 26) & 1) != 1) //If EDX bit 0x4000000 of CPUID.01H isn't set to 1, SSE2 isn't supported
+                    int edx = BitConverter.ToInt32(features, 0);
+                    if (((edx >> 26) & 1) != 1) //If EDX bit 0x4000000 of CPUID.01H isn't set to 1, SSE2 isn't supported
                     {
                         MessageBox.Show("Your CPU does not support SSE2. SSE2 is required to run the WSE2 Beta.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         checkBoxBeta.Checked = false;
@@ -543,7 +543,7 @@ namespace cRPGLauncher
             }
             
             LogAction("WSE2 beta downloaded");
-            BetaUtilities.Decompress(_warbandPath, _betaGzipFilePath);
+            BetaUtilities.Decompress(_warbandPath, _betaZipFilePath);
             File.WriteAllText(_betaVersionFilePath, _betaNewVersion);
             LogAction("WSE2 beta updated");
             StartBetaGame();
@@ -553,7 +553,7 @@ namespace cRPGLauncher
         {
             progressBar.Value = e.ProgressPercentage;
             progressBarTotal.Value = e.ProgressPercentage;
-            actionLabel.Text = String.Format("Updating WSE2 beta ({0}%)", e.ProgressPercentage.ToString());
+            actionLabel.Text = String.Format("Updating WSE2 beta ({0}%)", e.ProgressPercentage);
             Application.DoEvents();
         }
 
@@ -610,12 +610,12 @@ namespace cRPGLauncher
                 }
                 if (updateExecutable)
                 {
-                    _betaGzipFilePath = TempFileManager.GetFile();
+                    _betaZipFilePath = TempFileManager.GetFile();
                     _webClient.DownloadProgressChanged -= webClient_DownloadProgressChanged;
                     _webClient.DownloadFileCompleted -= webClient_DownloadFileCompleted;
                     _webClient.DownloadProgressChanged += webClient_DownloadProgressChanged;
                     _webClient.DownloadFileCompleted += webClient_DownloadFileCompleted;
-                    _webClient.DownloadFileAsync(new Uri(String.Format("{0}wse2/{1}.zip", WEB_SERVER, _betaNewVersion)), _betaGzipFilePath);
+                    _webClient.DownloadFileAsync(new Uri(String.Format("{0}wse2/{1}.zip", WEB_SERVER, _betaNewVersion)), _betaZipFilePath);
                 }
                 else
                 {
@@ -624,16 +624,16 @@ namespace cRPGLauncher
             }
             else
             {
-                string p_file_name = Path.Combine(_warbandPath, _exeName + ".exe");
-                string loader_path = Path.Combine(_cRPGPath, _isServer ? "WSE\\WSELoaderServer.exe" : "WSE\\WSELoader.exe");
+                string exePath = Path.Combine(_warbandPath, _exeName + ".exe");
+                string loaderPath = Path.Combine(_cRPGPath, _isServer ? "WSE\\WSELoaderServer.exe" : "WSE\\WSELoader.exe");
 
                 Process process = new Process();
-                process.StartInfo.FileName = loader_path;
+                process.StartInfo.FileName = loaderPath;
                 process.StartInfo.UseShellExecute = false;
-                process.StartInfo.Arguments = String.Format("-m cRPG -p \"{0}\"", p_file_name);
+                process.StartInfo.Arguments = String.Format("-m cRPG -p \"{0}\"", exePath);
                 if (Environment.OSVersion.Version.Major >= 6)
                     process.StartInfo.Verb = "runas";
-                if (File.Exists(loader_path))
+                if (File.Exists(loaderPath))
                     process.Start();
                 else
                     MessageBox.Show("WSE not found.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -646,13 +646,13 @@ namespace cRPGLauncher
 
         private void StartVanillaGame()
         {
-            string p_file_path = Path.Combine(_warbandPath, _exeName + ".exe");
+            string exePath = Path.Combine(_warbandPath, _exeName + ".exe");
 
             Process process = new Process();
-            process.StartInfo.FileName = p_file_path;
+            process.StartInfo.FileName = exePath;
             process.StartInfo.UseShellExecute = false;
 
-            if (File.Exists(p_file_path))
+            if (File.Exists(exePath))
                 process.Start();
             else
                 MessageBox.Show("Warband not found.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
